@@ -10,7 +10,7 @@ namespace Updater
 {
 	static class Program
 	{
-		private static string BASE_URL = "https://updates.example/releases/master/";
+		private static string BASE_URL = Properties.Settings.Default.BaseUrl;
 		private static int HASH_SIZE = 64;
 		private static bool STYLES_ENABLED = false;
 
