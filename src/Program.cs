@@ -85,6 +85,7 @@ namespace Updater
 						// A missing or unreadable file hashes to null, which never equals a
 						// manifest hash, so it is downloaded.
 						if (!AreByteArraysEqual(CalculateSHA512(file.Key), file.Value)) {
+							Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file.Key)));
 							client.DownloadFile(BASE_URL + file.Key, file.Key);
 							// The file is hashed again after download; a mismatch aborts the whole
 							// run.

@@ -98,11 +98,11 @@ namespace Updater.Tests
         [Fact]
         public void UpdateDownloadsMissingAndChangedFilesOnly()
         {
-            Publish("missing.txt", "changed.txt", "same.txt");
+            Publish("sub/missing.txt", "changed.txt", "same.txt");
             File.WriteAllText("changed.txt", "old");
             File.WriteAllBytes("same.txt", served["same.txt"]);
             Update(0);
-            Assert.Equal(served["missing.txt"], File.ReadAllBytes("missing.txt"));
+            Assert.Equal(served["sub/missing.txt"], File.ReadAllBytes("sub/missing.txt"));
             Assert.Equal(served["changed.txt"], File.ReadAllBytes("changed.txt"));
             Assert.DoesNotContain("same.txt", requested);
         }
